@@ -27,7 +27,7 @@ namespace CWSWrapper
             }
         }
 
-        private const string CwsVersion = "1.0.0";
+        private const string CwsVersion = "1.0.0", ReaderModel = "SR-100";
         private const int ReceiptWidth = 32;
         private static readonly string[] ProviderTypes = { "RBA", "RUA", "STAR" };
         private static readonly string[] ConnectionTypes = { "USB", "BLUETOOTH", "INET" };
@@ -186,7 +186,7 @@ namespace CWSWrapper
                 DeviceStatusData = new DeviceStatusData
                 {
                     connectionStatus = null == m_ConnectedReader ? "DISCONNECTED" : "CONNECTED",
-                    model = ReaderInfo(Reader.Name).model
+                    model = ReaderModel
                 }
             };
         }
@@ -378,7 +378,7 @@ namespace CWSWrapper
             return new CardReaderInfo
             {
                 name = name,
-                model = "SR-100",
+                model = ReaderModel,
                 manufacturer = "Stand-in",
                 manufactureDate = "2024-01-01",
                 serialNumber = "SR100-0001",
