@@ -51,7 +51,6 @@ namespace CWSWrapper
 
         private readonly string m_ReceiptFile;
         private int m_Port = 9000;
-        private string m_LogLevel = LogLevel.INFO.ToString();
         private string m_PreferredPrinter, m_PreferredReader, m_ConnectedReader;
         private DeviceConnectionCriteria m_Criteria;
         private int m_Swipes, m_Reboots, m_PinEntries, m_LastTransactionId;
@@ -111,8 +110,7 @@ namespace CWSWrapper
             {
                 throw new ArgumentException("unknown log level: " + level);
             }
-            m_LogLevel = level;
-            return new SetCwsLogLevelResults { GetLogLevel = m_LogLevel };
+            return new SetCwsLogLevelResults { GetLogLevel = level };
         }
 
         internal PrinterSearchResults PrinterSearch()
@@ -172,7 +170,7 @@ namespace CWSWrapper
 
         internal PrinterInfoResults PrinterInfo()
         {
-            string name = m_PreferredPrinter ?? Found("PRINTER").Select(d => d.Name).FirstOrDefault();
+            string name = CurrentPrinter();
             return new PrinterInfoResults
             {
                 PrinterInfo = null == name ? null : new PrinterInfo { printerName = name, online = true }
@@ -318,7 +316,7 @@ namespace CWSWrapper
         /// <summary>Prints after one step, which Cancel Print ends as cancelled and Continue Print cuts short.</summary>
         internal PrintReceiptResults PrintReceipt(Call call, string text, string printer)
         {
-            string name = printer ?? m_PreferredPrinter ?? Printer.Name;
+            string name = printer ?? CurrentPrinter();
             if (!Found("PRINTER").Exists(d => d.Name == name))
             {
                 throw new ArgumentException("no printer " + name);
@@ -328,6 +326,12 @@ namespace CWSWrapper
             call.Wait("PRINTING");
             File.AppendAllLines(m_ReceiptFile, lines);
             return new PrintReceiptResults();
+        }
+
+        /// <summary>The preferred printer, else the first that a search lists; null when none.</summary>
+        private string CurrentPrinter()
+        {
+            return m_PreferredPrinter ?? Found("PRINTER").Select(d => d.Name).FirstOrDefault();
         }
 
         private TransactionData Pending(int id)
@@ -413,11 +417,15 @@ namespace CWSWrapper
 
         private static void CheckTypes(string[] types, string[] known, string what)
         {
-            if (null != types && 0 == types.Length)
+            if (null == types)
+            {
+                return;
+            }
+            if (0 == types.Length)
             {
                 throw new ArgumentException("no " + what + " type given");
             }
-            foreach (string type in types ?? known)
+            foreach (string type in types)
             {
                 if (!known.Contains(type))
                 {
