@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Shapes;
+using System.Windows.Threading;
 using CWSWrapper;
 
 namespace CWSApp
@@ -61,8 +62,10 @@ namespace CWSApp
             m_CWS.Stop();
             m_CWS = null;
             // Short pause after stopping, giving pending callbacks a chance to run their Invoke
-            // calls before the dispatcher shuts down.
-            Thread.Sleep(100);
+            // calls before the dispatcher shuts down; the dispatcher keeps running meanwhile.
+            DispatcherFrame frame = new DispatcherFrame();
+            new DispatcherTimer(TimeSpan.FromMilliseconds(100), DispatcherPriority.Background, (s, a) => { frame.Continue = false; ((DispatcherTimer)s).Stop(); }, this.Dispatcher);
+            Dispatcher.PushFrame(frame);
             base.OnClosing(e);
         }
 
@@ -219,6 +222,7 @@ namespace CWSApp
                 Log(string.Format("cwsVersion {0}", info.cwsVersion));
 
                 CWSWrapper.VersionInfo[] csdkversions = sr.csdkInfo;
+                if (null != csdkversions)
                 foreach (CWSWrapper.VersionInfo verinfo in csdkversions)
                 {
                     Log(string.Format("{0} : {1}", verinfo.name, verinfo.version));
@@ -556,7 +560,8 @@ namespace CWSApp
             if (null != sd)
             {
                 {
-                CWSWrapper.signatureBitmap sigbit = sd.signatureBitmap;
+                // Without a bitmap the plain signature format and data are shown, as for a sale.
+                CWSWrapper.signatureBitmap sigbit = sd.signatureBitmap ?? new CWSWrapper.signatureBitmap { format = sd.format, data = sd.data };
                 string format = sigbit.format;
                 string data = sigbit.data;
                 Log(string.Format("SigCaptured format {0}", format));
@@ -1035,9 +1040,15 @@ namespace CWSApp
             formattedText += CWSWrapper.PrintControl.NEWLINE;
             formattedText += CWSWrapper.PrintControl.RIGHT;
             // tb_Amount holds minor units, so "5000" becomes 50.00; {0:C} then formats it with the
-            // current culture's currency symbol, not with tb_Currency. Non-numeric text makes
-            // decimal.Parse throw before anything is printed.
-            decimal total = (decimal.Parse(tb_Amount.Text) / 100.0m);
+            // current culture's currency symbol, not with tb_Currency. Non-numeric text is logged
+            // and nothing is printed.
+            decimal total;
+            if (false == decimal.TryParse(tb_Amount.Text, out total))
+            {
+                Log("No amount");
+                return;
+            }
+            total /= 100.0m;
             string subTot = string.Format("Subtotal: {0:C}", total);
             formattedText += subTot;
             if ( null != m_Tip)
