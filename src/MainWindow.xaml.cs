@@ -125,12 +125,12 @@ namespace CWSApp
         private bool IsAsync()
         {
             bool rv = false;
-            this.Dispatcher.Invoke((Action)(() => {
+            this.Dispatcher.Invoke(() => {
                 if (true == cb_Async.IsChecked)
                 {
                     rv = true;
                 }
-            }));
+            });
             return rv;
         }
 
@@ -164,7 +164,7 @@ namespace CWSApp
 
             // The label and response box are written on the UI thread because this method is
             // reached from asynchronous completions.
-            this.Dispatcher.Invoke((Action)(() => {
+            this.Dispatcher.Invoke(() => {
                 if (null == sr)
                 {
                     ResponseTB.Text = "Null StatusResponse";
@@ -174,7 +174,7 @@ namespace CWSApp
                     l_statusDetails.Content = sb.ToString();
                     ResponseTB.Text = sr.RawJSON;
                 }
-            }));
+            });
         }
 
         public void MyCardReaderInfoComplete(CWSWrapper.CardReaderInfoResults crir)
@@ -423,14 +423,10 @@ namespace CWSApp
             CWSWrapper.AmountConfirmationData acd = acr.AmountConfirmationData;
             if (null != acd)
             {
-                bool confirmed = acd.confirmed;
-                int totalInMinorUnits = acd.totalInMinorUnits;
-                string currencyCode = acd.currencyCode;
-                string transactionType = acd.transactionType;
-                Log(string.Format("AmountConfirmed {0}", confirmed));
-                Log(string.Format("TotalMinorUnits {0}", totalInMinorUnits));
-                Log(string.Format("CurrencyCode    {0}", currencyCode));
-                Log(string.Format("TransactionType {0}", transactionType));
+                Log(string.Format("AmountConfirmed {0}", acd.confirmed));
+                Log(string.Format("TotalMinorUnits {0}", acd.totalInMinorUnits));
+                Log(string.Format("CurrencyCode    {0}", acd.currencyCode));
+                Log(string.Format("TransactionType {0}", acd.transactionType));
             }
             ShowResults(acr);
         }
@@ -559,7 +555,6 @@ namespace CWSApp
             CWSWrapper.SignatureData sd = scr.SignatureData;
             if (null != sd)
             {
-                {
                 // Without a bitmap the plain signature format and data are shown, as for a sale.
                 CWSWrapper.signatureBitmap sigbit = sd.signatureBitmap ?? new CWSWrapper.signatureBitmap { format = sd.format, data = sd.data };
                 string format = sigbit.format;
@@ -567,7 +562,6 @@ namespace CWSApp
                 Log(string.Format("SigCaptured format {0}", format));
                 Log(string.Format("SigCaptured data   {0}", data));
                 SetBase64(data);
-                }
             }
             ShowResults(scr);
          }
@@ -607,7 +601,7 @@ namespace CWSApp
                 cb_Printers.Items.Clear();
                 for (int i = 0; i < pda.Length; ++i)
                 {
-                    CWSWrapper.PrinterData pd = (CWSWrapper.PrinterData)pda[i];
+                    CWSWrapper.PrinterData pd = pda[i];
                     Log(string.Format("Printer {0} - {1}, online {2}", i, pd.deviceName, true == pd.online ? "true" : "false"));
                     cb_Printers.Items.Add(pd.deviceName);
                     // Later online printers overwrite earlier ones, so the highest-indexed online
@@ -684,29 +678,29 @@ namespace CWSApp
 
         private void SetPort(string port)
         {
-            this.Dispatcher.Invoke((Action)(() => {
+            this.Dispatcher.Invoke(() => {
                 tb_Port.Text = port;
-            }));
+            });
         }
 
         private void SetTxnid(string txnid)
         {
-            this.Dispatcher.Invoke((Action)(() => {
+            this.Dispatcher.Invoke(() => {
                 tb_txnid.Text = txnid;
-            }));
+            });
         }
 
         private void SetDetails(string msg)
         {
-            this.Dispatcher.Invoke((Action)(() => {
+            this.Dispatcher.Invoke(() => {
                 ResponseTB.Text = msg;
-            }));
+            });
         }
         private void SetBase64(string msg)
         {
-            this.Dispatcher.Invoke((Action)(() => {
+            this.Dispatcher.Invoke(() => {
                 tb_Base64.Text = msg;
-            }));
+            });
         }
 
         /// <summary>
@@ -718,9 +712,9 @@ namespace CWSApp
             if (null != pan && 0 < pan.Length)
             {
 
-                this.Dispatcher.Invoke((Action)(() => {
+                this.Dispatcher.Invoke(() => {
                     tb_MaskedPan.Text = pan;
-                }));
+                });
             }
         }
 
@@ -730,7 +724,7 @@ namespace CWSApp
             // Every UI change goes through Dispatcher.Invoke so Log can be called from wrapper
             // callbacks and from the card-read worker thread. The counter is only touched inside
             // this UI-thread lambda, so numbering stays strictly increasing without a lock.
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 lb_Log.Items.Add(string.Format("{0} - {1}", m_logcnt++, msg));
                 int count = lb_Log.Items.Count;
@@ -738,7 +732,7 @@ namespace CWSApp
                 // the list grows.
                 lb_Log.SelectedIndex = (count-1);
                 lb_Log.ScrollIntoView(lb_Log.Items[(lb_Log.Items.Count - 1)]);
-            }));
+            });
         }
 
         private void Window_Closing(object sender, CancelEventArgs e)
@@ -1346,7 +1340,7 @@ namespace CWSApp
             TimeSpan spanJavaLong = TimeSpan.FromMilliseconds(javaLong);
             // The base is UTC, so ToUniversalTime leaves the value unchanged; callers convert to
             // local time themselves for display.
-            DateTime dt = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            DateTime dt = Jan1st1970;
             // Example: 86400000 milliseconds adds exactly one day, giving 1970-01-02 00:00:00 UTC.
             // Values far beyond the DateTime range throw here, and CWSStringToDateTime turns that
             // into the 1970 fallback.
